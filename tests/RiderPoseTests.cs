@@ -45,9 +45,9 @@ public sealed class RiderPoseTests : IDisposable
 
 	private static float Rise(Transform parts, float rest) => Game.Find(parts, "Bar").localPosition.y - rest;
 
-	private static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f)
+	private static void Near(Vector3 expected, Vector3 actual)
 	{
-		Assert.True(Vector3.Distance(expected, actual) < tolerance, $"expected {expected}, was {actual}");
+		Assert.True(Vector3.Distance(expected, actual) < 1e-3f, $"expected {expected}, was {actual}");
 	}
 
 	[Fact]
