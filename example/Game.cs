@@ -4,8 +4,8 @@ using System.Reflection;
 using HarmonyLib;
 using MelonLoader;
 using RootMotion.FinalIK;
-using ScheduleOne.PlayerScripts;
 using S1Shared;
+using ScheduleOne.PlayerScripts;
 using ScheduleOne.Skating;
 using UnityEngine;
 
