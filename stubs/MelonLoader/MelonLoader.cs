@@ -24,13 +24,7 @@ public sealed class MelonInfoAttribute : Attribute
 	public MelonInfoAttribute(Type type, string name, string version, string author)
 	{
 		SystemType = type;
-		Name = name;
-		Version = version;
-		Author = author;
 	}
 
 	public Type SystemType { get; }
-	public string Name { get; }
-	public string Version { get; }
-	public string Author { get; }
 }
