@@ -50,7 +50,7 @@ internal static class RiderPose
 			int id = __instance.GetInstanceID();
 			foreach (Rider rider in Riders.Values)
 			{
-				if (rider.Animation == id && rider.Snapshot.Captured)
+				if (rider.AnimationId == id && rider.Snapshot.Captured)
 				{
 					try
 					{
@@ -405,14 +405,14 @@ internal static class RiderPose
 
 		// The lower foot sets the shared height, clamped to the deck.
 		float leftHeight = parts.InverseTransformPoint(leftFoot.position).y;
-		float reference = parts.InverseTransformPoint(rightFoot.position).y;
+		float rightHeight = parts.InverseTransformPoint(rightFoot.position).y;
 		// Heights are in the deck's local space. Feet at 0.25 and 0.10 give 0.10, and a foot at
 		// 0.01 gives 0.03.
-		float clamped = Mathf.Clamp(Mathf.Min(leftHeight, reference), 0.03f, 0.20f);
+		float clamped = Mathf.Clamp(Mathf.Min(leftHeight, rightHeight), 0.03f, 0.20f);
 		Quaternion leftRotation = spin * leftFoot.rotation;
 		Quaternion rightRotation = spin * rightFoot.rotation;
 		// Both feet are turned so their toes point the way the lower foot's do.
-		Vector3 toe = Toes(leftHeight <= reference ? leftFoot : rightFoot);
+		Vector3 toe = Toes(leftHeight <= rightHeight ? leftFoot : rightFoot);
 		Vector3 leftToe = Toes(leftFoot);
 		Vector3 rightToe = Toes(rightFoot);
 		// Toes returns zero when no toe bone is found, and that foot keeps only the turn.
@@ -494,19 +494,19 @@ internal static class RiderPose
 	{
 		Transform parts = rider.Parts;
 		BipedIKSolvers solvers = rider.IK.solvers;
-		foreach ((IKSolverLimb limb, Transform chest, Transform bar, Quaternion palmFrame, Vector3 contact) in new[] { (solvers.leftHand, rider.LeftGrip, rider.LeftHand, rider.LeftPalm, rider.LeftContact), (solvers.rightHand, rider.RightGrip, rider.RightHand, rider.RightPalm, rider.RightContact) })
+		foreach ((IKSolverLimb limb, Transform grip, Transform target, Quaternion palmFrame, Vector3 contact) in new[] { (solvers.leftHand, rider.LeftGrip, rider.LeftHand, rider.LeftPalm, rider.LeftContact), (solvers.rightHand, rider.RightGrip, rider.RightHand, rider.RightPalm, rider.RightContact) })
 		{
 			Quaternion rotation = Hand.WristRotation(parts, palmFrame, GripTilt);
 			// The palm rests on top of its grip, pulled back a little.
-			float radius = Mathf.Max(Mathf.Abs(chest.lossyScale.x), Mathf.Abs(chest.lossyScale.z)) * 0.5f;
-			Vector3 aim = chest.position + parts.up * radius - parts.forward * Pullback;
+			float radius = Mathf.Max(Mathf.Abs(grip.lossyScale.x), Mathf.Abs(grip.lossyScale.z)) * 0.5f;
+			Vector3 aim = grip.position + parts.up * radius - parts.forward * Pullback;
 
-			bar.rotation = rotation;
+			target.rotation = rotation;
 			// The target is offset so that the hand's contact point, not its wrist, lands on the
 			// aim. This holds because TwoBone gives the hand exactly this rotation.
-			bar.position = aim - rotation * contact;
-			limb.target = bar;
-			limb.IKPosition = bar.position;
+			target.position = aim - rotation * contact;
+			limb.target = target;
+			limb.IKPosition = target.position;
 			limb.IKRotation = rotation;
 			limb.IKPositionWeight = 1f;
 			limb.IKRotationWeight = 1f;
@@ -526,17 +526,17 @@ internal static class RiderPose
 		Vector3 up = parts.up;
 
 		Vector3 hip = (solvers.leftFoot.bone1.transform.position + solvers.rightFoot.bone1.transform.position) * 0.5f;
-		Vector3 grip = (rider.LeftFoot.position + rider.RightFoot.position) * 0.5f;
+		Vector3 feet = (rider.LeftFoot.position + rider.RightFoot.position) * 0.5f;
 		// The hips are moved sideways over the point between the feet.
-		pelvis.position += Vector3.ProjectOnPlane(grip - hip, up);
+		pelvis.position += Vector3.ProjectOnPlane(feet - hip, up);
 
 		// Reach is the vertical span the leg could cover; the dot is the foot's current drop below
 		// the hip, which is negative. Their sum is how far the hips can still rise. With a span of
 		// 0.85 and the hip 0.80 above the foot, the rise is 0.05. The smaller of the two legs
 		// wins, so neither is overstretched.
-		float rise = Reach(solvers.leftFoot, rider.LeftFoot.position, up, 0.9999f) + Vector3.Dot(rider.LeftFoot.position - solvers.leftFoot.bone1.transform.position, up);
+		float frontRise = Reach(solvers.leftFoot, rider.LeftFoot.position, up, 0.9999f) + Vector3.Dot(rider.LeftFoot.position - solvers.leftFoot.bone1.transform.position, up);
 		float rearRise = Reach(solvers.rightFoot, rider.RightFoot.position, up, 0.9999f) + Vector3.Dot(rider.RightFoot.position - solvers.rightFoot.bone1.transform.position, up);
-		pelvis.position += up * Mathf.Min(rise, rearRise);
+		pelvis.position += up * Mathf.Min(frontRise, rearRise);
 	}
 
 	/// <summary>
@@ -549,11 +549,11 @@ internal static class RiderPose
 		Vector3 b = limb.bone2.transform.position;
 		Vector3 c = limb.bone3.transform.position;
 		float length = (Vector3.Distance(a, b) + Vector3.Distance(b, c)) * stretch;
-		float along = Vector3.ProjectOnPlane(a - target, up).sqrMagnitude;
+		float sideways = Vector3.ProjectOnPlane(a - target, up).sqrMagnitude;
 		// Pythagoras on the chain's length. With a length of 0.9 and a sideways distance of 0.3,
 		// the span is sqrt(0.81 - 0.09) ≈ 0.849. It is zero when the target is too far to the
 		// side.
-		return Mathf.Sqrt(Mathf.Max(0f, length * length - along));
+		return Mathf.Sqrt(Mathf.Max(0f, length * length - sideways));
 	}
 
 	/// <summary>
@@ -567,16 +567,16 @@ internal static class RiderPose
 		Vector3 c = limb.bone3.transform.position;
 		float reach = (Vector3.Distance(a, b) + Vector3.Distance(b, c)) * 0.97f;
 		Vector3 offset = target.position + fit - a;
-		float along = Vector3.ProjectOnPlane(offset, up).sqrMagnitude;
+		float sideways = Vector3.ProjectOnPlane(offset, up).sqrMagnitude;
 		// When the grip is sideways out of reach, no rise helps, so none is asked for.
-		if (along >= reach * reach)
+		if (sideways >= reach * reach)
 		{
 			return 0f;
 		}
 		// The bar must rise until the target sits no lower than the chain can reach at this
 		// sideways spread. With reach 0.6 and a sideways distance of 0.3, that depth is sqrt(0.36
 		// - 0.09) = 0.52. A target 0.70 below the shoulder (dot -0.70) then needs a rise of 0.18.
-		return Mathf.Max(0f, -Mathf.Sqrt(reach * reach - along) - Vector3.Dot(offset, up));
+		return Mathf.Max(0f, -Mathf.Sqrt(reach * reach - sideways) - Vector3.Dot(offset, up));
 	}
 
 	/// <summary>
@@ -701,7 +701,7 @@ internal static class RiderPose
 		public readonly Transform LeftGrip;
 		public readonly Transform RightGrip;
 		public readonly BipedIK IK;
-		public readonly int Animation;
+		public readonly int AnimationId;
 		public readonly Snapshot Snapshot;
 		public readonly Transform LeftHand;
 		public readonly Transform RightHand;
@@ -739,7 +739,7 @@ internal static class RiderPose
 			LeftGrip = leftGrip;
 			RightGrip = rightGrip;
 			AvatarAnimation animation = player.Avatar.Animation;
-			Animation = animation != null ? animation.GetInstanceID() : 0;
+			AnimationId = animation != null ? animation.GetInstanceID() : 0;
 			Snapshot = new Snapshot(pelvis, parts);
 			LeftHand = Target("Left Hand");
 			RightHand = Target("Right Hand");
@@ -1107,7 +1107,7 @@ internal static class RiderPose
 			{
 				// Each finger bends about the axis across its first bone and the
 				// palm's up.
-				Vector3 plane = hand.rotation * palmFrame * Vector3.up;
+				Vector3 palmUp = hand.rotation * palmFrame * Vector3.up;
 				Vector3 fallback = hand.rotation * palmFrame * Vector3.forward;
 				foreach (string finger in Fingers)
 				{
@@ -1118,7 +1118,7 @@ internal static class RiderPose
 					}
 					Transform next = NextJoint(knuckle, finger);
 					Vector3 reach = next != null ? (next.position - knuckle.position).normalized : fallback;
-					Vector3 axis = Vector3.Cross(reach, plane).normalized;
+					Vector3 axis = Vector3.Cross(reach, palmUp).normalized;
 					if (axis.sqrMagnitude < 0.5f)
 					{
 						continue;
