@@ -325,7 +325,7 @@ internal static class RiderPose
 			Vector3 fit = parts.forward * Pullback;
 			// The bar rises by at least MinRise and by what the worse-placed hand needs, capped at
 			// MaxRise. Needs of 0.05 and 0.22 give 0.22; a need of 0.5 gives 0.40.
-			float rise = Mathf.Max(new[] { MinRise, BarRise(solvers.leftHand, rider.LeftHand, parts.up, fit), BarRise(solvers.rightHand, rider.RightHand, parts.up, fit) });
+			float rise = Mathf.Max(MinRise, BarRise(solvers.leftHand, rider.LeftHand, parts.up, fit), BarRise(solvers.rightHand, rider.RightHand, parts.up, fit));
 			ScooterModel.RaiseHandlebar(parts, Mathf.Min(rise, MaxRise));
 
 			// The grips moved with the bar, so the hand targets are taken again before the arms
