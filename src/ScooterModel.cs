@@ -53,7 +53,7 @@ internal static class ScooterModel
 		part.localScale = new Vector3(thickness, halfLength, thickness);
 	}
 
-	/// <summary>Sets the bar and both grips rise above their rest height along the parts' up; 0 puts them back.</summary>
+	/// <summary>Raises the bar and both grips by rise above their rest height along the parts' up; 0 puts them back.</summary>
 	public static void RaiseHandlebar(Transform parts, float rise)
 	{
 		for (int i = 0; i < parts.childCount; i++)

@@ -18,7 +18,7 @@ using Object = UnityEngine.Object;
 
 namespace ElectricScooter.Tests;
 
-/// <summary>The jobs, run through the mod as the loader joins it, frame by frame in the engine's order.</summary>
+/// <summary>What the mod does, run as the loader joins it, frame by frame in the engine's order.</summary>
 public sealed class RiderPoseTests : IDisposable
 {
 	private static readonly Vector3 LeftAnkle = new(-0.025f, 0.08f, 0.16f);
